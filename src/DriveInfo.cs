@@ -7,7 +7,6 @@ using System.Management.Automation;
 using Microsoft.Practices.ObjectBuilder2;
 
 using Obrotro.GroupPolicy.PsProvider.PathWalking;
-using Obrotro.GroupPolicy.Utilities;
 using Obrotro.GroupPolicy.DataModel;
 
 namespace Obrotro.GroupPolicy.PsProvider
@@ -92,9 +91,9 @@ namespace Obrotro.GroupPolicy.PsProvider
             // Keeps only the text after the last colon, then prefixes the drive name. For example,
             // name "X" with root "Y:\a" gives "X:\a".
             var root = userRoot.Split(':').Last();
-            if (!root.StartsWith(name + Path.VolumeSeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (!root.StartsWith(name + ':', StringComparison.OrdinalIgnoreCase))
             {
-                root = name + Path.VolumeSeparatorChar + root;
+                root = name + ':' + root;
             }
             return root;
         }

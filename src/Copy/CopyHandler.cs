@@ -148,7 +148,7 @@ namespace Obrotro.GroupPolicy.PsProvider.Copy
                 foreach (var created in actualCreated)
                 {
                     var path = Path.Combine(dest.DestinationParentPath, GetChildName(dest.DestinationParent, created));
-                    Context.Provider.WriteItemObject(ConvertToExternalForm(created), path, Provider.IsContainer(path));
+                    Context.Provider.WriteItemObject(ConvertToExternalForm(created), path, Context.Provider.IsContainer(path));
                 }
             }
             // if we only copied, the old location is unchanged, so we don't need to track it any more

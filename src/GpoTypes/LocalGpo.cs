@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Management.Automation;
-using Obrotro.GroupPolicy.Appliers;
 using Obrotro.GroupPolicy.DataModel;
-using Obrotro.GroupPolicy.PsProvider.CmdLets;
-using Obrotro.GroupPolicy.PsProvider.GpoUtilities;
 
 namespace Obrotro.GroupPolicy.PsProvider.GpoTypes
 {
