@@ -59,7 +59,8 @@ namespace Obrotro.GroupPolicy.PsProvider.Copy
         /// <returns>The name to use</returns>
         protected override object DefaultChildName(IDictionary parent, object child)
         {
-            return KeyFor(parent, child);
+            // The child is stored under its key in the source, not in the destination passed here.
+            return KeyFor((IDictionary)Context.Provider.GetMatchingObject(Utilities.GetDirectoryName(Context.SourcePath)), child);
         }
         /// <summary>
         /// Simply the values of the dictionary

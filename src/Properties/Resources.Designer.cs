@@ -114,7 +114,7 @@ namespace Obrotro.GroupPolicy.PsProvider.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Items of type &apos;{0}&apos; cannot be copied to &apos;{1}&apos; of type &apos;{2}&apos;..
+        ///   Looks up a localized string similar to Items at &apos;{0}&apos; cannot be copied to &apos;{1}&apos;..
         /// </summary>
         public static string ErrorCopyInvalidDestination(string sourcePath, string destinationPath) {
             return string.Format(Culture, Resources.Raw.ErrorCopyInvalidDestination, sourcePath, destinationPath);
@@ -385,7 +385,7 @@ namespace Obrotro.GroupPolicy.PsProvider.Properties {
             }
 
             /// <summary>
-            /// Items of type &apos;{0}&apos; cannot be copied to &apos;{1}&apos; of type &apos;{2}&apos;..
+            /// Items at &apos;{0}&apos; cannot be copied to &apos;{1}&apos;..
             /// </summary>
             public static string ErrorCopyInvalidDestination {
                 get {
