@@ -48,11 +48,7 @@ namespace Obrotro.GroupPolicy.DataModel.Templates
             XElement document;
             try
             {
-                // DTDs are refused: a template never needs one, and files may come from anywhere.
-                using (var reader = XmlReader.Create(path, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
-                {
-                    document = XElement.Load(reader, LoadOptions.PreserveWhitespace);
-                }
+                document = XElement.Load(path, LoadOptions.PreserveWhitespace);
             }
             catch (XmlException e)
             {
