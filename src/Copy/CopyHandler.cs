@@ -135,7 +135,7 @@ namespace Obrotro.GroupPolicy.PsProvider.Copy
                 }
 
                 // copy the one child to where we want to go
-                var actualCreated = Create(child, dest.DestinationParent, destName).ToList();
+                var actualCreated = Create(child, dest.DestinationParent, destName);
                 newItems = true;
 
                 if (Context.Move)

@@ -152,9 +152,13 @@ namespace Obrotro.GroupPolicy.PsProvider.PathWalking
             return Int32.Parse(name, CultureInfo.InvariantCulture) - 1;
         }
 
+        /// <summary>
+        /// Inserts the unwrapped value; an index past the end appends, as happens when a move
+        /// has removed its source from the same list before the copy is inserted.
+        /// </summary>
         public static void InsertPsObject(this IList list, Int32 index, Object value)
         {
-            list.Insert(index, Utilities.UnwrapPsObject(value));
+            list.Insert(Math.Min(index, list.Count), Utilities.UnwrapPsObject(value));
         }
 
         public static Boolean ContainsKey(this IDictionary dictionary, Object key)
