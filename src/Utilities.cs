@@ -42,10 +42,10 @@ namespace Obrotro.GroupPolicy.PsProvider
             // "objSrc.Properties" cannot be used here since that seems to unwrap the PSObject
             // causing a subsequent "unwrap" call to unveil the inner properties.
             // This would break scenarios like "Get-Item Setting:\Setting\CancelBallon|Set-Item -Value $true"
-            foreach (var property in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+            foreach (var property in obj.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && result.Properties[p.Name] == null))
             {
-                // Names that collide with "Name" or "Value" are added after them on the same
-                // property collection.
+                // Properties named "Name" or "Value" are skipped above, so those two keep the
+                // values given here.
                 result.Properties.Add(new PSNoteProperty(property.Name, property.GetValue(obj, null)));
             }
 
@@ -234,10 +234,9 @@ namespace Obrotro.GroupPolicy.PsProvider
             if (hiddenFiles.Any(s => s.Equals(filter, StringComparison.OrdinalIgnoreCase)) == false)
             {
                 Log.Tracer.TraceExit("Utilities.cs-157");
-                // The queue was already dequeued, so more than one remaining element means the
-                // missing name sits in the middle of the path; otherwise it is treated as a
-                // missing leaf.
-                throw (path.Count() > 1) ? new DirectoryNotFoundException() : (Exception)new FileNotFoundException();
+                // The queue was already dequeued, so any remaining element means the missing
+                // name sits in the middle of the path; otherwise it is treated as a missing leaf.
+                throw (path.Count() > 0) ? new DirectoryNotFoundException() : (Exception)new FileNotFoundException();
             }
 
             return new T[] {};

@@ -138,9 +138,9 @@ namespace Obrotro.GroupPolicy.PsProvider.Copy
         /// <returns>The item whose key has the specified value</returns>
         private static object KeyFor(IDictionary parent, object child)
         {
-            // Reference equality on values. Single throws when no entry holds this value, or when
-            // the same instance is stored under two keys.
-            return parent.Keys.Cast<object>().Single(k => parent[k] == child);
+            // Equals, not reference equality, so that boxed value types match too. Single throws
+            // when no entry holds this value, or when two keys hold equal values.
+            return parent.Keys.Cast<object>().Single(k => Equals(parent[k], child));
         }
     }
 }

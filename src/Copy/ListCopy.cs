@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Obrotro.Diagnostics.Tracing;
 using Obrotro.GroupPolicy.PsProvider.PathWalking;
@@ -36,6 +37,20 @@ namespace Obrotro.GroupPolicy.PsProvider.Copy
             // The default name is the external form of Count, which means appending after the last
             // item.
             return parent.Count.ExternalIndex();
+        }
+        /// <summary>
+        /// The new name must be a position counted from 1. A move deletes its source before
+        /// Create inserts the copy, so a name that cannot be inserted would lose the item.
+        /// </summary>
+        protected override bool ValidateChild(IList source, object child, object newName, IList newParent)
+        {
+            if (int.TryParse(newName.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var position) && position > 0)
+            {
+                return true;
+            }
+
+            ErrorInvalidDestination(Context.SourcePath, Context.DestinationPath, null);
+            return false;
         }
         /// <summary>
         /// Duplicates are OK in our list implementation. This differs from DictionaryCopy

@@ -57,20 +57,21 @@ namespace Obrotro.GroupPolicy.PsProvider.PathWalking
                     WriteError(new ErrorRecord(new UnauthorizedAccessException(Properties.Resources.ErrorFileExists(TemplateName)), "NoClobber", ErrorCategory.PermissionDenied, Path));
                     return;
                 }
-                // Force only clears the read-only attribute; without it, a read-only target is
-                // left as is for Export to deal with.
-                if (Force && ((File.GetAttributes(Path) & FileAttributes.ReadOnly) != 0))
-                {
-                    File.SetAttributes(Path, File.GetAttributes(Path) & ~FileAttributes.ReadOnly);
-                }
             }
 
-            // Under -WhatIf or a declined confirmation nothing is written, but the read-only
-            // attribute may already have been cleared above.
+            // Under -WhatIf or a declined confirmation nothing is written, and the read-only
+            // attribute is left as it is.
             if (!ShouldProcess(Properties.Resources.ExportTarget(template.Name, Path), Properties.Resources.ExportTemplate))
             {
                 Log.Tracer.TraceExit("ExportTemplate.cs-85 " + template.Name + " " + Path);
                 return;
+            }
+
+            // Force only clears the read-only attribute; without it, a read-only target is
+            // left as is for Export to deal with.
+            if (Force && File.Exists(Path) && ((File.GetAttributes(Path) & FileAttributes.ReadOnly) != 0))
+            {
+                File.SetAttributes(Path, File.GetAttributes(Path) & ~FileAttributes.ReadOnly);
             }
 
             TemplateManager.Export(Path, template);

@@ -22,8 +22,20 @@ namespace Obrotro.GroupPolicy.PsProvider.PathWalking
         {
             Log.Tracer.TraceInformation("ImportTemplate.cs-45");
             // Wildcards can expand one path into several files; each is confirmed and imported
-            // separately.
-            foreach (var path in Path.SelectMany(f => GetResolvedProviderPathFromPSPath(f ?? string.Empty, out _)))
+            // separately. A path that cannot be resolved becomes an error record, and the
+            // remaining paths are still imported.
+            foreach (var path in Path.SelectMany(f =>
+            {
+                try
+                {
+                    return GetResolvedProviderPathFromPSPath(f ?? string.Empty, out _);
+                }
+                catch (SessionStateException e)
+                {
+                    WriteError(e.ErrorRecord);
+                    return Enumerable.Empty<string>();
+                }
+            }))
             {
                 if (!ShouldProcess(path, Properties.Resources.ImportTemplate))
                 {

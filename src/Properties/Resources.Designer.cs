@@ -88,8 +88,8 @@ namespace Obrotro.GroupPolicy.PsProvider.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Enumeration {0} does not contain the names {1}..
         /// </summary>
-        public static string Enumeration(string enumTypeName) {
-            return string.Format(Culture, Resources.Raw.Enumeration, enumTypeName);
+        public static string Enumeration(string enumTypeName, string names) {
+            return string.Format(Culture, Resources.Raw.Enumeration, enumTypeName, names);
         }
         
         /// <summary>

@@ -109,6 +109,10 @@ namespace Obrotro.GroupPolicy.PsProvider.Tests
 
             _session.Run($@"Move-Item {Values}\3 {Values}\1");
             Assert.Equal("a,b,c", List());
+
+            _session.Invoke($@"Move-Item {Values}\1 {Values}\0");
+            Assert.StartsWith("Items at ", Assert.Single(_session.Errors).Exception.Message);
+            Assert.Equal("a,b,c", List());
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using Obrotro.GroupPolicy.DataModel;
+using Obrotro.GroupPolicy.DataModel.Filter;
 using Xunit;
 
 namespace Obrotro.GroupPolicy.PsProvider.Tests
@@ -113,6 +114,18 @@ namespace Obrotro.GroupPolicy.PsProvider.Tests
             Assert.Empty(Filter("hidden"));
             Assert.Throws<FileNotFoundException>(() => Filter("Gamma"));
             Assert.Throws<DirectoryNotFoundException>(() => Filter("Gamma", "x", "y"));
+        }
+
+        [Fact]
+        public void NamedObjectKeepsItsNameAndValueOverTheObjectsOwn()
+        {
+            var filter = new PolicyFilter("F1", "ClientIP", "10.0.0.*");
+
+            var named = (PSObject)Utilities.CreateNamedObject(filter, "Path name", true);
+
+            Assert.Equal("Path name", named.Properties["Name"].Value);
+            Assert.Same(filter, named.Properties["Value"].Value);
+            Assert.Equal("ClientIP", named.Properties["Type"].Value);
         }
 
         [Fact]

@@ -52,16 +52,16 @@ namespace Obrotro.GroupPolicy.PsProvider.Tests
         }
 
         [Fact]
-        public void ImportContinuesPastAFileThatIsNotATemplate()
+        public void ImportContinuesPastAMissingPathAndAFileThatIsNotATemplate()
         {
             Write("t1.gpt", T1);
             Write("t2.gpt", "<Template Name=\"t2\"/>");
 
-            var names = _session.Invoke("Import-CtxGPTemplate $args", Write("bad.txt", "not xml"), Path.Combine(_work, "t*.gpt"))
+            var names = _session.Invoke("Import-CtxGPTemplate $args", Path.Combine(_work, "missing.gpt"), Write("bad.txt", "not xml"), Path.Combine(_work, "t*.gpt"))
                 .Select(t => t.Properties["Name"].Value);
 
             Assert.Equal(new[] { "t1", "t2" }, names);
-            Assert.Equal("ImportFailed", ErrorId());
+            Assert.Equal(new[] { "PathNotFound", "ImportFailed" }, _session.Errors.Select(e => e.FullyQualifiedErrorId.Split(',')[0]));
             Assert.Equal(new[] { "t1.gpt", "t2.gpt" }, Directory.GetFiles(_store).Select(Path.GetFileName).OrderBy(n => n));
         }
 
