@@ -19,7 +19,7 @@ namespace Obrotro.GroupPolicy.PsProvider
     {
         internal readonly static char[] PathSeparators = { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
         
-        public DriveInfo(PSDriveInfo drive, RuntimeDefinedParameterDictionary diParams) : this(drive, GpoTypes.GpoDescriptors.CreateModel(diParams))
+        public DriveInfo(PSDriveInfo drive, RuntimeDefinedParameterDictionary dynamicParameters) : this(drive, GpoTypes.GpoDescriptors.CreateModel(dynamicParameters))
         {
         }
 
