@@ -149,21 +149,18 @@ namespace Obrotro.GroupPolicy.PsProvider
         public static object UnwrapPsObject(object value)
         {
             Log.Tracer.TraceInformation("Utilities.cs-106");
-            PSObject psObject;
             if (value is ScriptBlock scriptBlock)
             {
                 // Invoking runs the script block now; each result is stripped of its PSObject
                 // wrapper.
                 var results = scriptBlock.Invoke().Select(o => o.BaseObject).ToList();
-                {
-                    Log.Tracer.TraceExit("Utilities.cs-111");
-                    // One result is returned bare, while zero or several come back as an array, so
-                    // an empty block yields an empty array, not null.
-                    return results.Count == 1 ? results.First() : results.ToArray();
-                }
+                Log.Tracer.TraceExit("Utilities.cs-111");
+                // One result is returned bare, while zero or several come back as an array, so
+                // an empty block yields an empty array, not null.
+                return results.Count == 1 ? results.First() : results.ToArray();
             }
 
-            psObject = value as PSObject;
+            var psObject = value as PSObject;
             return psObject == null ? value : psObject.BaseObject;
         }
 
